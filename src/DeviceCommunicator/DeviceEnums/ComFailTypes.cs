@@ -1,0 +1,9 @@
+namespace DeviceCommunicator.DeviceEnums
+{
+    public enum ComFailTypes
+    {
+        CloseConnection,
+        Transmit,
+        Receive
+    }
+}

@@ -1,0 +1,10 @@
+namespace DeviceCommunicator.DeviceEnums
+{
+    public enum DeviceTypes
+    {
+        Auto,
+        USB_Segger,
+        USB_FTDI,
+        RS232
+    }
+}

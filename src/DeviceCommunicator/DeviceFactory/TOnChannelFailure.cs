@@ -1,0 +1,6 @@
+using DeviceCommunicator.DeviceEnums;
+
+namespace DeviceCommunicator.DeviceFactory
+{  
+    public delegate void TOnChannelFailure(ComFailTypes reason);
+}
