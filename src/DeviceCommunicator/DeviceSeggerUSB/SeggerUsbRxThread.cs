@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Threading;
+using DeviceCommunicator.DeviceEnums;
 using DeviceCommunicator.DeviceFactory;
 using DeviceCommunicator.DeviceInterface;
 using Segger;

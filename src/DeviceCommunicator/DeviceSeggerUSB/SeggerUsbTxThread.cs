@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Threading;
+using DeviceCommunicator.DeviceEnums;
 using DeviceCommunicator.DeviceFactory;
 using DeviceCommunicator.DeviceInterface;
 using Segger;
