@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using DeviceCommunicator.DeviceEnums;
+using DeviceCommunicator.DeviceFactory;
+using DeviceCommunicator.DeviceInterface;
+using Xunit;
+
+namespace DeviceCommunicator.Tests
+{
+    //  Runs the RS232 channel over a pseudo-terminal pair made by socat, whose far end another socat echoes.
+    public class DeviceRs232Tests : IDisposable
+    {
+        private readonly String        folder          = Directory.CreateTempSubdirectory("rs232").FullName;
+        private readonly List<Process> socat_processes = new List<Process>();
+
+        public void Dispose()
+        {
+            foreach (Process socat in socat_processes)
+            {
+                socat.Kill();
+                socat.WaitForExit();
+            }
+
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void EchoesTwoMessagesOverThePortAndCloses()
+        {
+            String near_end = Path.Combine(folder, "A");
+            String far_end  = Path.Combine(folder, "B");
+
+            socat_processes.Add(Process.Start("socat", $"pty,raw,echo=0,link={near_end} pty,raw,echo=0,link={far_end}"));
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(near_end) && File.Exists(far_end), 5000));
+            socat_processes.Add(Process.Start("socat", $"{far_end},raw,echo=0 EXEC:cat"));
+
+            IDeviceCommunicator device = new FactoryDeviceCommunicator().GetDeviceType(near_end, DeviceTypes.RS232);
+
+            using (ChannelRecorder recorder = new ChannelRecorder(device))
+            {
+                Assert.True(device.OpenConnection());
+                Assert.True(recorder.RoundTrip(new Byte[] { 1, 2, 3 }, "01-02-03"));
+                Assert.True(recorder.RoundTrip(new Byte[] { 4, 5 }, "01-02-03-04-05"));
+
+                device.CloseConnection();
+
+                Assert.True(recorder.Saw("closed"));
+                Assert.False(device.IsOpen);
+            }
+        }
+
+        [Fact]
+        public void OpenFailsOnAPortThatDoesNotExist()
+        {
+            Assert.False(new FactoryDeviceCommunicator().GetDeviceType(Path.Combine(folder, "none"), DeviceTypes.RS232).OpenConnection());
+        }
+    }
+}
