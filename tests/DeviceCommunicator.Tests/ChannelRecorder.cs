@@ -69,6 +69,19 @@ namespace DeviceCommunicator.Tests
             return WaitFor(() => Saw("tx " + BitConverter.ToString(data)) && Received == expected_received);
         }
 
+        //  Opens the channel, sends two messages, each after the previous one came back, and closes it.
+        public void EchoesTwoMessagesAndCloses()
+        {
+            Assert.True(device.OpenConnection());
+            Assert.True(RoundTrip(new Byte[] { 1, 2, 3 }, "01-02-03"));
+            Assert.True(RoundTrip(new Byte[] { 4, 5 }, "01-02-03-04-05"));
+
+            device.CloseConnection();
+
+            Assert.True(Saw("closed"));
+            Assert.False(device.IsOpen);
+        }
+
         private void Add(String name, Byte[] data = null)
         {
             lock (events)

@@ -32,14 +32,7 @@ namespace DeviceCommunicator.Tests
 
             using (ChannelRecorder recorder = new ChannelRecorder(device))
             {
-                Assert.True(device.OpenConnection());
-                Assert.True(recorder.RoundTrip(new Byte[] { 1, 2, 3 }, "01-02-03"));
-                Assert.True(recorder.RoundTrip(new Byte[] { 4, 5 }, "01-02-03-04-05"));
-
-                device.CloseConnection();
-
-                Assert.True(recorder.Saw("closed"));
-                Assert.False(device.IsOpen);
+                recorder.EchoesTwoMessagesAndCloses();
             }
         }
 
