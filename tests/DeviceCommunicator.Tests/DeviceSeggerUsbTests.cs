@@ -11,9 +11,10 @@ namespace DeviceCommunicator.Tests
         private readonly FactoryDeviceCommunicator factory = new FactoryDeviceCommunicator();
         private readonly IDeviceCommunicator       device;
 
+        //  An FTDI device is plugged in too: Auto prefers the SEGGER device.
         public DeviceSeggerUsbTests()
         {
-            Environment.SetEnvironmentVariable("FTD2XX_DEVICES", null);
+            Environment.SetEnvironmentVariable("FTD2XX_DEVICES", "1");
             Environment.SetEnvironmentVariable("USBBULK_DEVICES", "1D26:0002");
             device = factory.GetDeviceType("COM1", DeviceTypes.USB_Segger);
         }
@@ -22,6 +23,7 @@ namespace DeviceCommunicator.Tests
         {
             device.IsFlashing = false;
             Environment.SetEnvironmentVariable("USBBULK_DEVICES", null);
+            Environment.SetEnvironmentVariable("FTD2XX_DEVICES", null);
         }
 
         [Fact]
