@@ -64,19 +64,19 @@ namespace Segger
             }
         }
 
-        //  Waits up to timeout_ms for bytes; 0 when none came, -1 when closed or unplugged.
+        //  Waits up to timeout_ms for bytes; 0 when none came, -1 when closed or unplugged by then.
         public Int32 ReadTimed(Byte[] buffer, Int32 timeout_ms)
         {
             lock (rx_queue)
             {
-                if (!Usable)
-                {
-                    return -1;
-                }
-
                 if (rx_queue.Count == 0)
                 {
                     Monitor.Wait(rx_queue, timeout_ms);
+                }
+
+                if (!Usable)
+                {
+                    return -1;
                 }
 
                 Int32 bytes_read = 0;

@@ -69,7 +69,7 @@ namespace DeviceCommunicator.Tests
             return WaitFor(() => Saw("tx " + BitConverter.ToString(data)) && Received == expected_received);
         }
 
-        //  Opens the channel, sends two messages, each after the previous one came back, and closes it.
+        //  Opens the channel, sends two messages, each after the previous one came back, and closes it without a failure.
         public void EchoesTwoMessagesAndCloses()
         {
             Assert.True(device.OpenConnection());
@@ -80,6 +80,7 @@ namespace DeviceCommunicator.Tests
 
             Assert.True(Saw("closed"));
             Assert.False(device.IsOpen);
+            Assert.False(WaitFor(() => events.Exists(name => name.StartsWith("failure")), 500));
         }
 
         private void Add(String name, Byte[] data = null)

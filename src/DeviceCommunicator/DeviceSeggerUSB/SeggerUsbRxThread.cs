@@ -128,10 +128,13 @@ namespace DeviceCommunicator.DeviceSeggerUSB
                     stop_watch.Start();
                 }
             }
+
+            ChannelClosed = true;
         }
 
         public void Start()
         {
+            ChannelClosed = false;
             background_worker.RunWorkerAsync();
         }
 

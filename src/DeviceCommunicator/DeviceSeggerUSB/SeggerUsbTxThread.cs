@@ -108,6 +108,8 @@ namespace DeviceCommunicator.DeviceSeggerUSB
                     }
                 }
             }
+
+            ChannelClosed = true;
         }
 
         public void Transmit(Byte[] data)
@@ -120,6 +122,7 @@ namespace DeviceCommunicator.DeviceSeggerUSB
 
         public void Start()
         {
+            ChannelClosed = false;
             background_worker.RunWorkerAsync();
         }
 
