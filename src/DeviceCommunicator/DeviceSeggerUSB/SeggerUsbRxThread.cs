@@ -71,7 +71,7 @@ namespace DeviceCommunicator.DeviceSeggerUSB
             BackgroundWorker bw = (BackgroundWorker)sender;
             Byte[] read_buffer_temp = new Byte[READ_BUFFER_MAX_SIZE - 1];
             Int32 bytes_read;
-            Int32 actual_actual_bytes_read_counter = 0;
+            Int32 consecutive_zero_reads_counter = 0;
             Int32 max_number_consecutive_zero_reads = 20;
 
             stop_watch.Start();
@@ -89,10 +89,10 @@ namespace DeviceCommunicator.DeviceSeggerUSB
                         {
                             if (bytes_read == 0)
                             {
-                                actual_actual_bytes_read_counter++;
+                                consecutive_zero_reads_counter++;
                             }
 
-                            if (bytes_read == 0 && actual_actual_bytes_read_counter == max_number_consecutive_zero_reads)
+                            if (bytes_read == 0 && consecutive_zero_reads_counter == max_number_consecutive_zero_reads)
                             {
                                 background_worker.ReportProgress(0, new TOnChannelFailureArgs(owner_channel, ComFailTypes.Receive));
                             }
@@ -104,7 +104,7 @@ namespace DeviceCommunicator.DeviceSeggerUSB
                         }
                         else if (bytes_read > 0)
                         {
-                            actual_actual_bytes_read_counter = 0;
+                            consecutive_zero_reads_counter = 0;
                             rx_buffer_actual = new Byte[bytes_read];
                             Array.Copy(read_buffer_temp, rx_buffer_actual, bytes_read);
                             background_worker.ReportProgress(0, new TOnRxReceivedArgs(owner_channel, rx_buffer_actual));
