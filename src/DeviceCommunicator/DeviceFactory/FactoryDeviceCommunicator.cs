@@ -11,12 +11,12 @@ namespace DeviceCommunicator.DeviceFactory
     public class FactoryDeviceCommunicator : AbstractFlasherCommunicator
     {
         private static IDeviceCommunicator seggerUSB;
-        private static IDeviceCommunicator ftiUsb;
+        private static IDeviceCommunicator ftdiUsb;
 
         static FactoryDeviceCommunicator()
         {
             seggerUSB = new DeviceSeggerUsb();
-            ftiUsb = new DeviceFtdiUsb();
+            ftdiUsb = new DeviceFtdiUsb();
         }
 
         public DeviceTypes GetAutoDeviceType()
@@ -27,7 +27,7 @@ namespace DeviceCommunicator.DeviceFactory
             {
                 type = DeviceTypes.USB_Segger;
             }
-            else if(ftiUsb.Present)
+            else if(ftdiUsb.Present)
             {
                 type = DeviceTypes.USB_FTDI;
             }
@@ -54,7 +54,7 @@ namespace DeviceCommunicator.DeviceFactory
                     device = seggerUSB;
                     break;
                 case DeviceTypes.USB_FTDI:
-                    device = ftiUsb;
+                    device = ftdiUsb;
                     break;
                 default:
                     device = new DeviceRs232(Rs232PortName);
